@@ -1,5 +1,4 @@
 using DairyPro.API.Data;
-using DairyPro.API.Models.Common;
 using DairyPro.API.Models.Request;
 using DairyPro.API.Models.Response;
 using DairyPro.API.Services.Interfaces;

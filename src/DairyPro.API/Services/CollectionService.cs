@@ -7,6 +7,7 @@ using DairyPro.API.Services.Interfaces;
 using System.Data;
 using System.Reflection;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace DairyPro.API.Services
 {
@@ -243,8 +244,9 @@ namespace DairyPro.API.Services
                         var mobile = await GetFarmerMobileAsync(r.FarmerId);
                         if (!string.IsNullOrWhiteSpace(mobile))
                         {
-                            var farmerData = await GetFarmerByCodeAsync(centerId, r.FarmerId.ToString());
-                            var farmerName = farmerData.Data?.FarmerName ?? $"Farmer {r.FarmerId}";
+                            var farmerData = await FirstAsync<FarmerLookupRow>("EXEC usp_Farmer_GetById @FarmerId, @CenterId",
+                                new SqlParameter("@FarmerId", r.FarmerId), new SqlParameter("@CenterId", centerId));
+                            var farmerName = farmerData?.FarmerName ?? $"Farmer {r.FarmerId}";
                             var shift      = r.Shift == 1 ? "Morning" : "Evening";
                             var date       = (ParseDate(r.CollectionDate) ?? DateTime.Today).ToString("dd/MM/yyyy");
 
@@ -387,7 +389,7 @@ namespace DairyPro.API.Services
             catch { return 0; }
         }
         private class StepItem { public decimal FatValue { get; set; } public decimal SnfValue { get; set; } public decimal StepAmount { get; set; } }
-        private class GridData { public List<string>? ColHeaders { get; set; } public Dictionary<string, Dictionary<string, decimal>>? Rows { get; set; } }
+        private class GridData { [JsonPropertyName("snfHeaders")] public List<string>? ColHeaders { get; set; } [JsonPropertyName("data")] public Dictionary<string, Dictionary<string, decimal>>? Rows { get; set; } }
         private class CollectionForRate { public int CollectionId { get; set; } public int MilkTypeId { get; set; } public decimal FAT { get; set; } public decimal SNF { get; set; } public decimal Quantity { get; set; } }
 
         private async Task<string?> GetFarmerMobileAsync(int farmerId)

@@ -10,7 +10,7 @@ namespace DairyPro.API.Models.Response
         public int TotalCount { get; set; }
     }
 
-    public class PendingSmsRow
+    public class SmsQueueItem
     {
         public int     SmsId        { get; set; }
         public string  MobileNumber { get; set; } = string.Empty;
