@@ -136,7 +136,7 @@ CREATE OR REPLACE PROCEDURE usp_Farmer_Update(IN p_CenterId INT, IN p_FarmerId I
 BEGIN
   IF NOT EXISTS (SELECT 1 FROM Farmers WHERE FarmerId = p_FarmerId AND CenterId = p_CenterId AND IsDeleted = 0) THEN
     SELECT 0 AS Success, 'NOT_FOUND' AS ErrorCode, 'Farmer not found.' AS Message;
-  ELSEIF EXISTS (SELECT 1 FROM Farmers WHERE CenterId = p_CenterId AND FarmerCode = p_FarmerCode
+  ELSEIF EXISTS (SELECT 1 FROM Farmers WHERE CenterId = p_CenterId AND FarmerCode = TRIM(p_FarmerCode)
                  AND FarmerId <> p_FarmerId AND IsDeleted = 0) THEN
     SELECT 0 AS Success, 'DUPLICATE_CODE' AS ErrorCode, CONCAT('Farmer code ', p_FarmerCode, ' is already used.') AS Message;
   ELSE

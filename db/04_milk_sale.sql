@@ -202,7 +202,7 @@ BEGIN
                    ORDER BY i.ToDate DESC, i.InvoiceId DESC LIMIT 1), 0) AS PrevAmount
     FROM MilkSales s JOIN MilkSaleCustomers c ON c.CustomerId = s.CustomerId
     WHERE s.CenterId = p_CenterId AND s.SaleDate BETWEEN p_From AND p_To
-      AND (p_Search = '' OR c.CustomerName LIKE CONCAT('%', p_Search, '%') OR c.CustomerCode = p_Search)
+      AND (p_Search = '' OR c.CustomerName LIKE CONCAT('%', p_Search, '%') OR CONCAT(c.CustomerCode) = p_Search)
       AND NOT EXISTS (SELECT 1 FROM MilkSaleInvoices i WHERE i.CustomerId = c.CustomerId
                       AND i.FromDate <= p_To AND i.ToDate >= p_From)
     GROUP BY c.CustomerId, c.CustomerCode, c.CustomerName

@@ -36,7 +36,10 @@ public class FarmerTests
         Assert.Equal("DUPLICATE_CODE", dup.Code());
 
         Assert.True((await c.Post("/api/farmer", new { farmerCode = "", firstName = "A", lastName = "B", milkTypeId = 1 })).Ok());
-        Assert.Equal("8", (await c.Get("/api/farmer?search=A B")).Data()[0].GetProperty("farmerCode").GetString());
+        var eighth = (await c.Get("/api/farmer?search=A B")).Data()[0];
+        Assert.Equal("8", eighth.GetProperty("farmerCode").GetString());
+        var padded = await c.Put("/api/farmer", new { farmerId = eighth.GetProperty("farmerId").GetInt32(), farmerCode = " 7", firstName = "A", lastName = "B", milkTypeId = 1 });
+        Assert.Equal("DUPLICATE_CODE", padded.Code());
     }
 
     [Fact]

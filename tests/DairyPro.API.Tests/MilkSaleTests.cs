@@ -80,6 +80,7 @@ public class MilkSaleTests
         Assert.Equal(1, projected.GetProperty("total").GetInt32());
         var row = projected.GetProperty("rows")[0];
         Assert.Equal((14m, 700m, 100m, 0m, 600m), (row.Dec("Liter"), row.Dec("Amount"), row.Dec("CashReceived"), row.Dec("PrevAmount"), row.Dec("TotalAmount")));
+        Assert.Equal(0, (await c.Get("/api/milk-sale-invoice/projected?fromDate=2026-11-01&toDate=2026-11-15&search=Kiran")).Data().GetProperty("total").GetInt32());
 
         var generate = await c.Post("/api/milk-sale-invoice/generate", new
         {
