@@ -238,6 +238,14 @@ BEGIN
   END IF;
 END//
 
+CREATE OR REPLACE PROCEDURE usp_MilkSaleInvoice_GetPendingCount(IN p_CenterId INT, IN p_From DATE, IN p_To DATE, IN p_Search VARCHAR(100))
+BEGIN
+  SELECT COUNT(*) AS TotalCount
+  FROM MilkSaleInvoices i JOIN MilkSaleCustomers c ON c.CustomerId = i.CustomerId
+  WHERE i.CenterId = p_CenterId AND i.FromDate >= p_From AND i.ToDate <= p_To
+    AND (p_Search = '' OR c.CustomerName LIKE CONCAT('%', p_Search, '%') OR c.CustomerCode = p_Search);
+END//
+
 CREATE OR REPLACE PROCEDURE usp_MilkSaleInvoice_GetPending(IN p_CenterId INT, IN p_From DATE, IN p_To DATE,
   IN p_Search VARCHAR(100), IN p_Page INT, IN p_PageSize INT)
 BEGIN

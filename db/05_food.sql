@@ -217,8 +217,9 @@ END//
 -- ── Dealer payments ─────────────────────────────────────────────────────────
 CREATE OR REPLACE PROCEDURE usp_FoodDealerPayments_GetCount(IN p_CenterId INT, IN p_IncludePaid TINYINT, IN p_Search VARCHAR(100))
 BEGIN
-  SELECT COUNT(*) AS TotalCount FROM FoodDealers
-  WHERE CenterId = p_CenterId AND (IFNULL(p_Search, '') = '' OR Name LIKE CONCAT('%', p_Search, '%'));
+  SELECT COUNT(*) AS TotalCount FROM FoodDealers d
+  WHERE d.CenterId = p_CenterId AND (IFNULL(p_Search, '') = '' OR d.Name LIKE CONCAT('%', p_Search, '%'))
+    AND (p_IncludePaid = 1 OR (SELECT SUM(IF(p.Type = 'Credit', p.Amount, -p.Amount)) FROM FoodDealerPayments p WHERE p.DealerId = d.Id) > 0);
 END//
 
 CREATE OR REPLACE PROCEDURE usp_FoodDealerPayments_Add(IN p_CenterId INT, IN p_DealerId INT, IN p_Date DATE,

@@ -2,7 +2,8 @@
 // 127.0.0.1:1433 for the real Microsoft.Data.SqlClient / EF Core SqlServer provider
 // (Encrypt=False). Every SQL batch and sp_executesql call is translated from the T-SQL the
 // DairyPro code sends into MariaDB SQL and handed on to MariaDB through MySqlConnector;
-// MariaDB's results and errors are sent back as TDS tokens.
+// MariaDB's results and errors are sent back as TDS tokens. Transactions the client begins
+// (SqlTransaction, TransactionScope) run as MariaDB transactions.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
@@ -24,7 +25,7 @@ while (true)
 
 class TdsSession
 {
-    const byte PreLogin = 0x12, Login7 = 0x10, SqlBatch = 0x01, Rpc = 0x03, Attention = 0x06;
+    const byte PreLogin = 0x12, Login7 = 0x10, SqlBatch = 0x01, Rpc = 0x03, Attention = 0x06, TransactionManager = 0x0E;
     static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
     readonly TcpClient _client;
@@ -53,6 +54,7 @@ class TdsSession
                     case SqlBatch:  await SendAsync(await ExecuteAsync(BatchText(payload), new())); break;
                     case Rpc:       await SendAsync(await RpcAsync(payload)); break;
                     case Attention: var w = new TokenWriter(); w.Done(0x0020, 0, 0); await SendAsync(w); break;
+                    case TransactionManager: await SendAsync(await TransactionAsync(payload)); break;
                 }
             }
         }
@@ -170,6 +172,29 @@ class TdsSession
         var sql = values.Count > 0 ? values[0].Value as string ?? "" : "";
         var named = values.Skip(2).ToDictionary(v => v.Name, v => v.Value);
         return await ExecuteAsync(sql, named);
+    }
+
+    // TM_BEGIN_XACT (5), TM_COMMIT_XACT (7) and TM_ROLLBACK_XACT (8) as a MariaDB transaction of this session
+    async Task<TokenWriter> TransactionAsync(byte[] payload)
+    {
+        var w = new TokenWriter(_packetSize);
+        int request = BitConverter.ToUInt16(payload, BitConverter.ToInt32(payload, 0));
+        try
+        {
+            await using var cmd = new MySqlCommand(request == 5 ? "START TRANSACTION" : request == 7 ? "COMMIT" : "ROLLBACK", _db);
+            await cmd.ExecuteNonQueryAsync();
+        }
+        catch (MySqlException ex)
+        {
+            w.Error(50000 + ex.Number, ex.Message);
+            w.Done(0x0002, 0, 0);
+            return w;
+        }
+        var descriptor = BitConverter.GetBytes(1L);
+        if (request == 5) w.EnvChange(8, descriptor, descriptor.Length);
+        else { w.Bytes(0xE3); w.UShort(3 + descriptor.Length); w.Bytes((byte)(request == 7 ? 9 : 10), 0, (byte)descriptor.Length); w.Bytes(descriptor); }
+        w.Done(0, 0, 0);
+        return w;
     }
 
     async Task<TokenWriter> ExecuteAsync(string tsql, Dictionary<string, object> parameters)

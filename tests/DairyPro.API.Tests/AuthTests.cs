@@ -64,6 +64,8 @@ public class AuthTests
         await c.Post("/api/auth/register/send-otp", new { mobileNumber = mobile });
         var otp = await Api.OtpAsync(mobile);
         Assert.Equal("INVALID_OTP", (await c.Post("/api/auth/register/verify-otp", new { mobileNumber = mobile, otpCode = otp + "9" })).Code());
+        // a failure inside the database is not spelled out to a caller who is not logged in
+        Assert.Equal("Something went wrong.", (await c.Post("/api/auth/register/verify-otp", new { mobileNumber = mobile, otpCode = otp + "123456789" })).GetProperty("message").GetString());
 
         var complete = await c.Post("/api/auth/register/complete", new
         {

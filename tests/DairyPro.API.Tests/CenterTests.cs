@@ -60,8 +60,10 @@ public class CenterTests
         await c.Post("/api/center-subscriptions", new { planName = "Basic", amount = 999m, fromDate = "2026-01-01", toDate = "2026-06-30" });
         await c.Post("/api/center-subscriptions", new { planName = "Pro", amount = 1999m, fromDate = "2026-07-01", toDate = "2026-12-31" });
 
+        // paid in different months, on an earlier day of the later month: newest first all the same
+        await Api.SqlAsync<int>("UPDATE CenterSubscriptions SET TransactionDate = CASE PlanName WHEN 'Basic' THEN '2026-01-20' ELSE '2026-02-05' END WHERE Amount IN (999, 1999)");
         var history = (await c.Get("/api/center-subscriptions")).Data();
-        Assert.Equal(new[] { "Basic", "Pro" }, history.EnumerateArray().Select(h => h.GetProperty("name").GetString()).Order());
+        Assert.Equal(new[] { "Pro", "Basic" }, history.EnumerateArray().Select(h => h.GetProperty("name").GetString()));
 
         var info = (await c.Get("/api/center-info")).Data();
         Assert.Equal("Pro", info.GetProperty("subscriptionName").GetString());

@@ -21,6 +21,7 @@ public class FoodTests
         var c = await Api.CenterAsync();
         var id = await StockAsync(c, "Pashu Aahar", 100m);
         Assert.Equal(1, (await c.Get("/api/food-stock?stockOnly=true")).Data().GetProperty("total").GetInt32());
+        Assert.Equal(0, (await c.Get("/api/food-stock?search=Sugras")).Data().GetProperty("data").GetArrayLength());
 
         Assert.True((await c.Put($"/api/food-stock/{id}", new { name = "Pashu Aahar Gold", date = "2026-12-02", quantity = 120m, buyRate = 21m, saleRate = 26m })).Ok());
         var row = (await c.Get("/api/food-stock")).Data().GetProperty("data")[0];
@@ -50,6 +51,7 @@ public class FoodTests
         var id = row.GetProperty("id").GetInt32();
         Assert.True((await c.Put($"/api/food-sales/{id}", sale with { quantity = 50m })).Ok());
         Assert.Equal(0m, await InStockAsync(c, stock));
+        Assert.Equal(0, (await c.Get("/api/food-stock?stockOnly=true")).Data().GetProperty("data").GetArrayLength());
         Assert.True((await c.Delete($"/api/food-sales/{id}")).Ok());
         Assert.Equal(50m, await InStockAsync(c, stock));
     }
@@ -69,6 +71,7 @@ public class FoodTests
         var id = dealer.GetProperty("id").GetInt32();
         Assert.True((await c.Put($"/api/food-dealers/{id}", new { name = "Godrej Agrovet Ltd", status = "Active" })).Ok());
         Assert.Equal("Godrej Agrovet Ltd", (await c.Get("/api/food-dealers?search=Ltd")).Data().GetProperty("data")[0].GetProperty("name").GetString());
+        Assert.Equal(0, (await c.Get("/api/food-dealers?search=Kolhapur")).Data().GetProperty("data").GetArrayLength());
         Assert.True((await c.Delete($"/api/food-dealers/{id}")).Ok());
         Assert.Equal(1, (await c.Get("/api/food-dealers")).Data().GetProperty("total").GetInt32());
     }
@@ -78,12 +81,16 @@ public class FoodTests
     {
         var c = await Api.CenterAsync();
         await c.Post("/api/food-dealers", new { name = "Godrej Agrovet" });
+        await c.Post("/api/food-dealers", new { name = "Baramati Feeds" });   // nothing owed: listed only with includePaid
         var dealerId = (await c.Get("/api/food-dealers")).Data().GetProperty("data")[0].GetProperty("id").GetInt32();
         Assert.True((await c.Post("/api/food-dealer-payments", new { dealerId, date = "2026-12-01", amount = 5000m, type = "Credit" })).Ok());
         Assert.True((await c.Post("/api/food-dealer-payments", new { dealerId, date = "2026-12-05", amount = 3000m, type = "Debit", note = "cash" })).Ok());
         Assert.Equal("INVALID_TYPE", (await c.Post("/api/food-dealer-payments", new { dealerId, date = "2026-12-05", amount = 1m, type = "Cash" })).Code());
 
-        var row = (await c.Get("/api/food-dealer-payments")).Data().GetProperty("data")[0];
+        var unpaid = (await c.Get("/api/food-dealer-payments")).Data();
+        Assert.Equal((1, 1), (unpaid.GetProperty("total").GetInt32(), unpaid.GetProperty("data").GetArrayLength()));
+        Assert.Equal(2, (await c.Get("/api/food-dealer-payments?includePaid=true")).Data().GetProperty("data").GetArrayLength());
+        var row = unpaid.GetProperty("data")[0];
         Assert.Equal(("Godrej Agrovet", 5000m, 3000m, 2000m), (row.GetProperty("vendorName").GetString(), row.Dec("credit"), row.Dec("debit"), row.Dec("totalAmount")));
 
         var paymentId = await Api.SqlAsync<int>("SELECT TOP 1 Id FROM FoodDealerPayments WHERE DealerId=@d AND Type='Debit'", ("@d", dealerId));

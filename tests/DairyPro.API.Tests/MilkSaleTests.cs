@@ -96,5 +96,7 @@ public class MilkSaleTests
         // the next period carries what the first invoice left unpaid
         var next = (await c.Get("/api/milk-sale-invoice/projected?fromDate=2026-11-16&toDate=2026-11-30")).Data().GetProperty("rows")[0];
         Assert.Equal((600m, 700m), (next.Dec("PrevAmount"), next.Dec("TotalAmount")));
+        await c.Post("/api/milk-sale-invoice/generate", new { fromDate = "2026-11-16", toDate = "2026-11-30", rows = new[] { new { customerId = customer.Id, liter = 2m, amount = 100m, cashReceived = 0m, prevAmount = 600m, totalAmount = 700m } } });
+        Assert.Equal(2, (await c.Get("/api/milk-sale-invoice/pending?fromDate=2026-11-01&toDate=2026-11-30&pageSize=1")).Data().GetProperty("total").GetInt32());
     }
 }

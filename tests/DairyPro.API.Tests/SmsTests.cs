@@ -77,6 +77,7 @@ public class SmsTests
 
         Assert.Equal("NOT_FOUND", (await other.Put($"/api/sms-queue/mark-sent/{id}")).Code());
         Assert.Equal("NOT_FOUND", (await other.Put("/api/sms-queue/mark-sent-bulk", new { smsIds = new[] { id } })).Code());
+        Assert.Equal("NOT_FOUND", (await other.Post("/api/sms/mark-sent", new { smsId = id })).Code());
         Assert.Equal(new[] { id }, await PendingIdsAsync(c));
     }
 }

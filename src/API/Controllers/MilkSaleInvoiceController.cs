@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
+using System.Transactions;
 using DairyPro.API.Data;
 
 namespace DairyPro.API.Controllers;
@@ -76,6 +77,7 @@ public class MilkSaleInvoiceController : ControllerBase
     {
         try
         {
+            using var scope = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled);
             await using var conn = new SqlConnection(_cs);
             await conn.OpenAsync();
 
@@ -96,6 +98,7 @@ public class MilkSaleInvoiceController : ControllerBase
                 using var rdr = await cmd.ExecuteReaderAsync();
                 if (await rdr.ReadAsync()) { ok += Convert.ToInt32(rdr.GetValue(0)); msg = rdr.GetString(2); }
             }
+            scope.Complete();
             return Ok(new { success = true, message = $"{ok} invoice(s) generated." });
         }
         catch (Exception ex) { return Ok(new { success = false, message = ex.Message }); }
@@ -111,6 +114,13 @@ public class MilkSaleInvoiceController : ControllerBase
         {
             await using var conn = new SqlConnection(_cs);
             await conn.OpenAsync();
+            using var cmdC = new SqlCommand("EXEC usp_MilkSaleInvoice_GetPendingCount @CenterId,@From,@To,@Search", conn);
+            cmdC.Parameters.AddWithValue("@CenterId", GetCenterId());
+            cmdC.Parameters.AddWithValue("@From", DateTime.Parse(fromDate));
+            cmdC.Parameters.AddWithValue("@To", DateTime.Parse(toDate));
+            cmdC.Parameters.AddWithValue("@Search", search ?? "");
+            int total = Convert.ToInt32(await cmdC.ExecuteScalarAsync());
+
             using var cmd = new SqlCommand("EXEC usp_MilkSaleInvoice_GetPending @CenterId,@From,@To,@Search,@Page,@PageSize", conn);
             cmd.Parameters.AddWithValue("@CenterId", GetCenterId());
             cmd.Parameters.AddWithValue("@From", DateTime.Parse(fromDate));
@@ -120,7 +130,7 @@ public class MilkSaleInvoiceController : ControllerBase
             cmd.Parameters.AddWithValue("@PageSize", pageSize);
             using var rdr = await cmd.ExecuteReaderAsync();
             var rows = await ReadRows(rdr);
-            return Ok(new { success = true, data = new { rows, total = rows.Count } });
+            return Ok(new { success = true, data = new { rows, total } });
         }
         catch (Exception ex) { return Ok(new { success = false, message = ex.Message }); }
     }

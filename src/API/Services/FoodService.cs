@@ -233,8 +233,10 @@ namespace DairyPro.API.Services
                      new SqlParameter("@Search", srchSt));
 
                 var rows = await ListAsync<FoodStockRow>(
-                     "SELECT TOP 20 Id,Name,Date,Quantity,Sold,Stock,BuyRate,SaleRate FROM FoodStock WHERE CenterId=@CenterId AND ISNULL(IsActive,1)=1 ORDER BY Date DESC",
-                     new SqlParameter("@CenterId", centerId));
+                     "SELECT TOP 20 Id,Name,Date,Quantity,Sold,Stock,BuyRate,SaleRate FROM FoodStock WHERE CenterId=@CenterId AND ISNULL(IsActive,1)=1 AND (@StockOnly=0 OR Stock>0) AND (@Search IS NULL OR Name LIKE '%' + @Search + '%') ORDER BY Date DESC",
+                     new SqlParameter("@CenterId", centerId),
+                     new SqlParameter("@StockOnly", req.StockOnly),
+                     new SqlParameter("@Search", srchSt));
 
                 return ApiResponse<FoodStockPagedResponse>.Ok(
                     new FoodStockPagedResponse { Data = rows, Total = count?.TotalCount ?? 0 }, "Success");
@@ -312,7 +314,7 @@ namespace DairyPro.API.Services
                     new SqlParameter("@Page", req.Page),
                     new SqlParameter("@PageSize", req.PageSize));
 
-                if (rows == null || rows.Count == 0)
+                if ((rows == null || rows.Count == 0) && dealerSearch == DBNull.Value && req.Page <= 1)
                     rows = await ListAsync<FoodDealerRow>(
                         "SELECT TOP 20 Id,Code,Name,Mobile,Address,Village,Taluka,District,Details,Status FROM FoodDealers WHERE CenterId=@CenterId ORDER BY Code",
                         new SqlParameter("@CenterId", centerId));
@@ -410,10 +412,12 @@ namespace DairyPro.API.Services
                     WHERE d.CenterId = @CenterId
                       AND (@Search = '' OR d.Name LIKE '%' + @Search + '%')
                     GROUP BY d.Id, d.Name, d.Code
+                    HAVING @IncludePaid = 1 OR SUM(CASE WHEN p.Type='Credit' THEN p.Amount ELSE -p.Amount END) > 0
                     ORDER BY d.Code
                     OFFSET @Offset ROWS FETCH NEXT @PageSize ROWS ONLY",
                     new SqlParameter("@CenterId", centerId),
                     new SqlParameter("@Search", string.IsNullOrEmpty(req.Search) ? "" : req.Search),
+                    new SqlParameter("@IncludePaid", req.IncludePaid),
                     new SqlParameter("@PageSize", req.PageSize),
                     new SqlParameter("@Offset", (req.Page - 1) * req.PageSize));
 

@@ -253,7 +253,7 @@ public class CenterInfoService : ICenterInfoService
         try
         {
             var rows = await QueryListAsync(
-                "SELECT PlanName AS Name, CONVERT(NVARCHAR,FromDate,103) AS FromDate, CONVERT(NVARCHAR,ToDate,103) AS ToDate, CONVERT(NVARCHAR,TransactionDate,103) AS TransactionDate FROM CenterSubscriptions WHERE CenterId=@CenterId ORDER BY TransactionDate DESC",
+                "SELECT PlanName AS Name, CONVERT(NVARCHAR,FromDate,103) AS FromDate, CONVERT(NVARCHAR,ToDate,103) AS ToDate, CONVERT(NVARCHAR,TransactionDate,103) AS TransactionDate FROM CenterSubscriptions WHERE CenterId=@CenterId ORDER BY CenterSubscriptions.TransactionDate DESC",
                 r => new SubscriptionHistoryRow { Name=r.GetString(0), FromDate=r.GetString(1), ToDate=r.GetString(2), TransactionDate=r.GetString(3) },
                 new SqlParameter("@CenterId", centerId));
             return ApiResponse<List<SubscriptionHistoryRow>>.Ok(rows);

@@ -333,13 +333,13 @@ namespace DairyPro.API.Services
                     if (chart == null) continue;
                     var rate   = CalculateRate(chart, col.FAT, col.SNF);
                     var amount = Math.Round(col.Quantity * rate, 2);
-                    await ExecSpAsync("EXEC usp_Collection_SetRate @CenterId, @CollectionId, @Rate, @Amount, @UpdatedBy",
+                    var res = await ExecSpAsync("EXEC usp_Collection_SetRate @CenterId, @CollectionId, @Rate, @Amount, @UpdatedBy",
                         new SqlParameter("@CenterId",    centerId),
                         new SqlParameter("@CollectionId", col.CollectionId),
                         new SqlParameter("@Rate",         rate),
                         new SqlParameter("@Amount",       amount),
                         new SqlParameter("@UpdatedBy",    userId));
-                    updated++;
+                    if (res.IsSuccess) updated++;
                 }
                 return ApiResponse.Ok($"{updated} collection(s) updated with current rate chart.");
             }

@@ -195,13 +195,15 @@ public class SmsService : ISmsService
         {
             await using var conn = await OpenFreshAsync();
             await using var cmd  = new SqlCommand(
-                "EXEC usp_Sms_UpdateStatus @SmsId, @Status, @GatewayMsgId, @GatewayResponse", conn);
+                "EXEC usp_Sms_UpdateStatus @SmsId, @Status, @GatewayMsgId, @GatewayResponse, @CenterId", conn);
             cmd.Parameters.AddWithValue("@SmsId",           smsId);
             cmd.Parameters.AddWithValue("@Status",          "SENT");
             cmd.Parameters.AddWithValue("@GatewayMsgId",    sentBy);
             cmd.Parameters.AddWithValue("@GatewayResponse", "Sent via Mobile SIM");
-            await using var _ = await cmd.ExecuteReaderAsync();
-            return ApiResponse.Ok("Marked as sent.");
+            cmd.Parameters.AddWithValue("@CenterId",        centerId);
+            return Convert.ToInt32(await cmd.ExecuteScalarAsync()) == 1
+                ? ApiResponse.Ok("Marked as sent.")
+                : ApiResponse.Fail("NOT_FOUND", "SMS not found.");
         }
         catch (Exception ex) { return ApiResponse.Fail("EXCEPTION", ex.Message); }
     }

@@ -1,6 +1,7 @@
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using System.Data;
+using System.Transactions;
 using DairyPro.API.Data;
 using DairyPro.API.Models.Request;
 using DairyPro.API.Models.Response;
@@ -159,9 +160,11 @@ namespace DairyPro.API.Services
                 var from = DateTime.Parse(req.FromDate);
                 var to = DateTime.Parse(req.ToDate);
 
+                using var scope = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled);
+                int ok = 0;
                 foreach (var dto in req.Rows)
                 {
-                    await ExecAsync(
+                    var r = await ExecAsync(
                         "EXEC usp_Invoice_Generate " +
                         "@CenterId,@FarmerId,@FromDate,@ToDate," +
                         "@Quantity,@MilkAmt,@TotalDed,@TotalAmt," +
@@ -177,9 +180,11 @@ namespace DairyPro.API.Services
                         new SqlParameter("@Balance", dto.Balance),
                         new SqlParameter("@Payment", dto.Payment),
                         new SqlParameter("@CreatedBy", userId));
+                    if (r.IsSuccess) ok++;
                 }
 
-                return ApiResponse.Ok($"{req.Rows.Count} invoice(s) generated.");
+                scope.Complete();
+                return ApiResponse.Ok($"{ok} invoice(s) generated.");
             }
             catch (Exception ex)
             {

@@ -131,9 +131,9 @@ namespace DairyPro.API.Services
 
                 return ApiResponse.Ok("OTP sent successfully.");
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return ApiResponse.Fail("EXCEPTION", ex.Message);
+                return ApiResponse.Fail("EXCEPTION", "Something went wrong.");
             }
         }
 
@@ -154,9 +154,9 @@ namespace DairyPro.API.Services
                     ? ApiResponse.Ok(result.Message)
                     : ApiResponse.Fail(result.ErrorCode, result.Message);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return ApiResponse.Fail("EXCEPTION", ex.Message);
+                return ApiResponse.Fail("EXCEPTION", "Something went wrong.");
             }
         }
 
@@ -201,9 +201,9 @@ namespace DairyPro.API.Services
                     ? ApiResponse.Ok(result.Message)
                     : ApiResponse.Fail(result.ErrorCode, result.Message);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return ApiResponse.Fail("EXCEPTION", ex.Message);
+                return ApiResponse.Fail("EXCEPTION", "Something went wrong.");
             }
         }
 
@@ -275,9 +275,9 @@ namespace DairyPro.API.Services
 
                 return ApiResponse<LoginResponse>.Ok(response, "Login successful.");
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return ApiResponse<LoginResponse>.Fail("EXCEPTION", ex.Message);
+                return ApiResponse<LoginResponse>.Fail("EXCEPTION", "Something went wrong.");
             }
         }
 
@@ -301,9 +301,9 @@ namespace DairyPro.API.Services
 
                 return ApiResponse.Ok("OTP sent successfully.");
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return ApiResponse.Fail("EXCEPTION", ex.Message);
+                return ApiResponse.Fail("EXCEPTION", "Something went wrong.");
             }
         }
 
@@ -332,9 +332,9 @@ namespace DairyPro.API.Services
                     ? ApiResponse.Ok(result.Message)
                     : ApiResponse.Fail(result.ErrorCode, result.Message);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return ApiResponse.Fail("EXCEPTION", ex.Message);
+                return ApiResponse.Fail("EXCEPTION", "Something went wrong.");
             }
         }
 
@@ -372,9 +372,9 @@ namespace DairyPro.API.Services
 
                 return ApiResponse<LoginResponse>.Ok(response, "Token refreshed successfully.");
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return ApiResponse<LoginResponse>.Fail("EXCEPTION", ex.Message);
+                return ApiResponse<LoginResponse>.Fail("EXCEPTION", "Something went wrong.");
             }
         }
 
@@ -391,9 +391,9 @@ namespace DairyPro.API.Services
 
                 return ApiResponse.Ok("Logged out successfully.");
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return ApiResponse.Fail("EXCEPTION", ex.Message);
+                return ApiResponse.Fail("EXCEPTION", "Something went wrong.");
             }
         }
     }
