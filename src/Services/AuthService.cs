@@ -111,7 +111,7 @@ namespace DairyPro.API.Services
             return obj;
         }
 
-        // ── Task 1  RegisterSendOtp ──────────────────────────────────────
+        // ── RegisterSendOtp ──────────────────────────────────────
         public async Task<ApiResponse> RegisterSendOtpAsync(RegisterSendOtpRequest request)
         {
             try
@@ -137,7 +137,7 @@ namespace DairyPro.API.Services
             }
         }
 
-        // ── Task 2  RegisterVerifyOtp ────────────────────────────────────
+        // ── RegisterVerifyOtp ────────────────────────────────────
         public async Task<ApiResponse> RegisterVerifyOtpAsync(RegisterVerifyOtpRequest request)
         {
             try
@@ -160,7 +160,7 @@ namespace DairyPro.API.Services
             }
         }
 
-        // ── Task 3  RegisterComplete ─────────────────────────────────────
+        // ── RegisterComplete ─────────────────────────────────────
         public async Task<ApiResponse> RegisterCompleteAsync(RegisterCompleteRequest request)
         {
             try
@@ -207,7 +207,7 @@ namespace DairyPro.API.Services
             }
         }
 
-        // ── Task 4  Login ────────────────────────────────────────────────
+        // ── Login ────────────────────────────────────────────────
         public async Task<ApiResponse<LoginResponse>> LoginAsync(UserLoginRequest request)
         {
             try
@@ -281,7 +281,7 @@ namespace DairyPro.API.Services
             }
         }
 
-        // ── Task 5  ForgotPwSendOtp ──────────────────────────────────────
+        // ── ForgotPwSendOtp ──────────────────────────────────────
         public async Task<ApiResponse> ForgotPwSendOtpAsync(ForgotPwSendOtpRequest request)
         {
             try
@@ -307,7 +307,7 @@ namespace DairyPro.API.Services
             }
         }
 
-        // ── Task 6  ForgotPwReset ────────────────────────────────────────
+        // ── ForgotPwReset ────────────────────────────────────────
         public async Task<ApiResponse> ForgotPwResetAsync(ForgotPwResetRequest request)
         {
             try
@@ -338,7 +338,7 @@ namespace DairyPro.API.Services
             }
         }
 
-        // ── Task 7  RefreshToken ─────────────────────────────────────────
+        // ── RefreshToken ─────────────────────────────────────────
         public async Task<ApiResponse<LoginResponse>> RefreshTokenAsync(RefreshTokenRequest request)
         {
             try
@@ -378,7 +378,7 @@ namespace DairyPro.API.Services
             }
         }
 
-        // ── Task 8  Logout ───────────────────────────────────────────────
+        // ── Logout ───────────────────────────────────────────────
         public async Task<ApiResponse> LogoutAsync(UserLogoutRequest request)
         {
             try
