@@ -34,7 +34,7 @@ public class MilkSaleRateChartController : ControllerBase
             using var rdr = await cmd.ExecuteReaderAsync();
             if (!await rdr.ReadAsync()) return Ok(new { success = true, data = (object?)null });
 
-            int K(string col) { int i = rdr.GetOrdinal(col); return rdr.IsDBNull(i) ? 0 : Convert.ToInt32(rdr.GetValue(i)); }
+            int I(string col) { int i = rdr.GetOrdinal(col); return rdr.IsDBNull(i) ? 0 : Convert.ToInt32(rdr.GetValue(i)); }
             string S(string col) { int i = rdr.GetOrdinal(col); return rdr.IsDBNull(i) ? null! : rdr.GetString(i); }
             decimal D(string col) { int i = rdr.GetOrdinal(col); return rdr.IsDBNull(i) ? 0 : rdr.GetDecimal(i); }
 
@@ -43,8 +43,8 @@ public class MilkSaleRateChartController : ControllerBase
                 success = true,
                 data = new
                 {
-                    rateChartId = K("RateChartId"),
-                    milkTypeId = K("MilkTypeId"),
+                    rateChartId = I("RateChartId"),
+                    milkTypeId = I("MilkTypeId"),
                     chartType = S("ChartType") ?? "",
                     startingAmount = D("StartingAmount"),
                     adjustmentValue = D("AdjustmentValue"),

@@ -61,19 +61,19 @@ namespace DairyPro.API.Services
             var hasRow = await rdr.ReadAsync();
             if (!hasRow) return new SpResult { Success = 0, ErrorCode = "NO_RESULT", Message = "No response." };
 
-            int s2 = 0; string ec = "", msg = "";
+            int success = 0; string ec = "", msg = "";
             for (int i = 0; i < rdr.FieldCount; i++)
             {
                 var name = rdr.GetName(i);
                 if (name.Equals("IsSuccess", StringComparison.OrdinalIgnoreCase) ||
                     name.Equals("Success", StringComparison.OrdinalIgnoreCase))
-                    s2 = rdr.IsDBNull(i) ? 0 : Convert.ToInt32(rdr.GetValue(i));
+                    success = rdr.IsDBNull(i) ? 0 : Convert.ToInt32(rdr.GetValue(i));
                 else if (name.Equals("ErrorCode", StringComparison.OrdinalIgnoreCase))
                     ec = rdr.IsDBNull(i) ? "" : rdr.GetString(i);
                 else if (name.Equals("Message", StringComparison.OrdinalIgnoreCase))
                     msg = rdr.IsDBNull(i) ? "" : rdr.GetString(i);
             }
-            return new SpResult { Success = s2, ErrorCode = ec, Message = msg };
+            return new SpResult { Success = success, ErrorCode = ec, Message = msg };
         }
 
         // ── GetAll ────────────────────────────────────────────────

@@ -66,16 +66,16 @@ namespace DairyPro.API.Services
             await using var rdr  = await cmd.ExecuteReaderAsync();
             if (!await rdr.ReadAsync()) return new SpResult { Success = 0, ErrorCode = "NO_RESULT", Message = "No response." };
 
-            int success = 0; string msg = "", code = ""; int? batchId = null;
+            int success = 0; string msg = "", code = ""; int? collectionId = null;
             for (int i = 0; i < rdr.FieldCount; i++)
             {
                 var col = rdr.GetName(i);
                 if      (col.Equals("IsSuccess", StringComparison.OrdinalIgnoreCase) || col.Equals("Success", StringComparison.OrdinalIgnoreCase)) success = rdr.IsDBNull(i) ? 0 : Convert.ToInt32(rdr.GetValue(i));
                 else if (col.Equals("ErrorCode", StringComparison.OrdinalIgnoreCase))  code    = rdr.IsDBNull(i) ? "" : rdr.GetString(i);
                 else if (col.Equals("Message", StringComparison.OrdinalIgnoreCase))    msg     = rdr.IsDBNull(i) ? "" : rdr.GetString(i);
-                else if (col.Equals("CollectionId", StringComparison.OrdinalIgnoreCase)) batchId = rdr.IsDBNull(i) ? null : Convert.ToInt32(rdr.GetValue(i));
+                else if (col.Equals("CollectionId", StringComparison.OrdinalIgnoreCase)) collectionId = rdr.IsDBNull(i) ? null : Convert.ToInt32(rdr.GetValue(i));
             }
-            return new SpResult { Success = success, ErrorCode = code, Message = msg, CollectionId = batchId };
+            return new SpResult { Success = success, ErrorCode = code, Message = msg, CollectionId = collectionId };
         }
 
         public async Task<ApiResponse<List<FarmerResponse>>> GetAllAsync(int centerId, string? search)

@@ -105,14 +105,14 @@ namespace DairyPro.API.Services
             {
                 object fromDate = string.IsNullOrEmpty(req.FromDate) ? (object)DBNull.Value : DateTime.Parse(req.FromDate);
                 object toDate = string.IsNullOrEmpty(req.ToDate) ? (object)DBNull.Value : DateTime.Parse(req.ToDate);
-                object srchS = req.Search ?? (object)DBNull.Value;
+                object search = req.Search ?? (object)DBNull.Value;
 
                 var count = await FirstAsync<TotalCountRow>(
                    "EXEC usp_FoodSales_GetCount @CenterId,@FromDate,@ToDate,@Search",
                    new SqlParameter("@CenterId", centerId),
                    new SqlParameter("@FromDate", fromDate),
                    new SqlParameter("@ToDate", toDate),
-                   new SqlParameter("@Search", srchS));
+                   new SqlParameter("@Search", search));
 
                 var rows = await ListAsync<FoodSaleRow>(@"SELECT fs.Id,
                         ISNULL(fs.PavtiNo, fs.Id) AS PavtiNo,
@@ -225,18 +225,18 @@ namespace DairyPro.API.Services
         {
             try
             {
-                object srchSt = string.IsNullOrEmpty(req.Search) ? (object)DBNull.Value : req.Search;
+                object search = string.IsNullOrEmpty(req.Search) ? (object)DBNull.Value : req.Search;
                 var count = await FirstAsync<TotalCountRow>(
                      "EXEC usp_FoodStock_GetCount @CenterId,@StockOnly,@Search",
                      new SqlParameter("@CenterId", centerId),
                      new SqlParameter("@StockOnly", req.StockOnly),
-                     new SqlParameter("@Search", srchSt));
+                     new SqlParameter("@Search", search));
 
                 var rows = await ListAsync<FoodStockRow>(
                      "SELECT TOP 20 Id,Name,Date,Quantity,Sold,Stock,BuyRate,SaleRate FROM FoodStock WHERE CenterId=@CenterId AND ISNULL(IsActive,1)=1 AND (@StockOnly=0 OR Stock>0) AND (@Search IS NULL OR Name LIKE '%' + @Search + '%') ORDER BY Date DESC",
                      new SqlParameter("@CenterId", centerId),
                      new SqlParameter("@StockOnly", req.StockOnly),
-                     new SqlParameter("@Search", srchSt));
+                     new SqlParameter("@Search", search));
 
                 return ApiResponse<FoodStockPagedResponse>.Ok(
                     new FoodStockPagedResponse { Data = rows, Total = count?.TotalCount ?? 0 }, "Success");
@@ -393,12 +393,12 @@ namespace DairyPro.API.Services
         {
             try
             {
-                object srchP = req.Search ?? (object)DBNull.Value;
+                object search = req.Search ?? (object)DBNull.Value;
                 var count = await FirstAsync<TotalCountRow>(
                     "EXEC usp_FoodDealerPayments_GetCount @CenterId,@IncludePaid,@Search",
                     new SqlParameter("@CenterId", centerId),
                     new SqlParameter("@IncludePaid", req.IncludePaid),
-                    new SqlParameter("@Search", srchP));
+                    new SqlParameter("@Search", search));
 
                 var rows = await ListAsync<FoodPaymentRow>(
                     @"SELECT ROW_NUMBER() OVER (ORDER BY d.Code) AS SrNo,

@@ -149,13 +149,13 @@ namespace DairyPro.API.Services
                 await file.CopyToAsync(stream);
                 stream.Position = 0;
 
-                using var wb2 = new ClosedXML.Excel.XLWorkbook(stream);
+                using var wb = new ClosedXML.Excel.XLWorkbook(stream);
                 var targetSheetName = milkTypeId == 2 ? "Buffalo" : "Cow";
                 ClosedXML.Excel.IXLWorksheet ws;
-                if (wb2.TryGetWorksheet(targetSheetName, out var matchedWs))
+                if (wb.TryGetWorksheet(targetSheetName, out var matchedWs))
                     ws = matchedWs!;
                 else
-                    ws = wb2.Worksheets.First();
+                    ws = wb.Worksheets.First();
 
                 // Starting amount & adjustment from header cells
                 decimal importStartingAmt = 0, importAdj = 0;
@@ -288,11 +288,11 @@ namespace DairyPro.API.Services
 
             // Header row (Row 5)
             ws.Row(5).Height = 18;
-            var corner2 = ws.Cell(5,1);
-            corner2.Value = corner; corner2.Style.Font.Bold = true;
-            corner2.Style.Font.FontColor = XLColor.White; corner2.Style.Font.FontSize = 9;
-            corner2.Style.Fill.BackgroundColor = XLColor.FromHtml("#1a7a4a");
-            corner2.Style.Alignment.Horizontal = ClosedXML.Excel.XLAlignmentHorizontalValues.Center;
+            var cornerCell = ws.Cell(5,1);
+            cornerCell.Value = corner; cornerCell.Style.Font.Bold = true;
+            cornerCell.Style.Font.FontColor = XLColor.White; cornerCell.Style.Font.FontSize = 9;
+            cornerCell.Style.Fill.BackgroundColor = XLColor.FromHtml("#1a7a4a");
+            cornerCell.Style.Alignment.Horizontal = ClosedXML.Excel.XLAlignmentHorizontalValues.Center;
 
             for (int ci = 0; ci < colVals.Count; ci++)
             {
