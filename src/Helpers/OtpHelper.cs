@@ -10,8 +10,7 @@ namespace DairyPro.API.Helpers
             using var rng = RandomNumberGenerator.Create();
             rng.GetBytes(bytes);
             uint number = BitConverter.ToUInt32(bytes, 0);
-            var otp = (number % (uint)Math.Pow(10, length)).ToString().PadLeft(length, '0');
-            return otp;
+            return (number % (uint)Math.Pow(10, length)).ToString().PadLeft(length, '0');
         }
 
         // FAKE — always returns 123456 for testing

@@ -58,8 +58,7 @@ namespace DairyPro.API.Services
                 cmd.Parameters.Add(new SqlParameter(s.ParameterName, s.Value ?? DBNull.Value));
 
             await using var rdr = await cmd.ExecuteReaderAsync();
-            var hasRow = await rdr.ReadAsync();
-            if (!hasRow) return new SpResult { Success = 0, ErrorCode = "NO_RESULT", Message = "No response." };
+            if (!await rdr.ReadAsync()) return new SpResult { Success = 0, ErrorCode = "NO_RESULT", Message = "No response." };
 
             int success = 0; string ec = "", msg = "";
             for (int i = 0; i < rdr.FieldCount; i++)

@@ -51,8 +51,7 @@ namespace DairyPro.API.Services
         private async Task<T?> FirstAsync<T>(string sql,
             params SqlParameter[] p) where T : class, new()
         {
-            var d = await ListAsync<T>(sql, p);
-            return d.FirstOrDefault();
+            return (await ListAsync<T>(sql, p)).FirstOrDefault();
         }
 
         private async Task<SpResult?> ExecSpAsync(string sql,

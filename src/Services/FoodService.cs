@@ -50,8 +50,7 @@ namespace DairyPro.API.Services
 
         private async Task<T?> FirstAsync<T>(string sql, params SqlParameter[] p) where T : class, new()
         {
-            var list = await ListAsync<T>(sql, p);
-            return list.FirstOrDefault();
+            return (await ListAsync<T>(sql, p)).FirstOrDefault();
         }
 
 
@@ -85,7 +84,7 @@ namespace DairyPro.API.Services
                     message = rdr.IsDBNull(i) ? "" : rdr.GetString(i);
 
                 else if (col.Equals("CollectionId", StringComparison.OrdinalIgnoreCase))
-                    id = rdr.IsDBNull(i) ? (int?)null : Convert.ToInt32(rdr.GetValue(i));
+                    id = rdr.IsDBNull(i) ? null : Convert.ToInt32(rdr.GetValue(i));
             }
 
             return new SpResult

@@ -122,13 +122,13 @@ namespace DairyPro.API.Services
         {
             try
             {
-                var saleDate = string.IsNullOrEmpty(req.SaleDate) ? (object)DBNull.Value : (object)DateTime.Parse(req.SaleDate);
+                var saleDate = string.IsNullOrEmpty(req.SaleDate) ? DBNull.Value : (object)DateTime.Parse(req.SaleDate);
                 var srch = string.IsNullOrEmpty(req.Search) ? "" : req.Search;
 
                 var countSql = "EXEC usp_MilkSale_GetCount @CenterId,@SaleDate,@Shift,@MilkType,@Search";
                 var count = await QueryAsync<TotalCountRow>(countSql,
                     new SqlParameter("@CenterId", centerId),
-                    new SqlParameter("@SaleDate", saleDate){SqlDbType=saleDate is DBNull?SqlDbType.Date:SqlDbType.Date},
+                    new SqlParameter("@SaleDate", saleDate){SqlDbType=SqlDbType.Date},
                     new SqlParameter("@Shift", req.Shift ?? ""), new SqlParameter("@MilkType", req.MilkType ?? ""), new SqlParameter("@Search", srch));
 
                 var data = await QueryAsync<MilkSaleRow>(

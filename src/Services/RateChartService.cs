@@ -119,8 +119,8 @@ namespace DairyPro.API.Services
                     new SqlParameter("@ChartType",       r.ChartType),
                     new SqlParameter("@StartingAmount",  r.StartingAmount),
                     new SqlParameter("@AdjustmentValue", r.AdjustmentValue),
-                    new SqlParameter("@FATStepsJson",    fatJson  ?? (object)DBNull.Value),
-                    new SqlParameter("@SNFStepsJson",    snfJson  ?? (object)DBNull.Value),
+                    new SqlParameter("@FATStepsJson",    fatJson),
+                    new SqlParameter("@SNFStepsJson",    snfJson),
                     new SqlParameter("@UserId",          userId));
 
                 return result.IsSuccess
