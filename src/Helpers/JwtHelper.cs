@@ -31,7 +31,7 @@ namespace DairyPro.API.Helpers
                     roleCode),
 
                  // ✅ Custom claims
-                new("centerId",    centerId?.ToString() ?? ""),
+                new("centerId",    centerId?.ToString() ?? "0"),
                 new("centerCode",  centerCode           ?? ""),
                 new("langCode",    langCode             ?? "en"),
                         

@@ -25,6 +25,17 @@ public class CenterTests
     }
 
     [Fact]
+    public async Task A_user_without_a_centre_gets_answers_not_a_server_error()
+    {
+        var (c, mobile) = await Api.RegisterAsync();
+        await Api.SqlAsync<int>("UPDATE Users SET CenterId=NULL WHERE MobileNumber=@m", ("@m", mobile));
+        Assert.True((await c.LoginAsync(mobile)).Ok());
+
+        await c.Get("/api/center-info");
+        await c.Get("/api/advance");
+    }
+
+    [Fact]
     public async Task Settings_are_saved_by_key()
     {
         var c = await Api.CenterAsync();
