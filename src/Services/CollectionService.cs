@@ -44,7 +44,7 @@ namespace DairyPro.API.Services
                     var prop = Array.Find(props, x => string.Equals(x.Name, propName, StringComparison.OrdinalIgnoreCase));
                     if (prop == null || !prop.CanWrite) continue;
                     var targetType = Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType;
-                    try { prop.SetValue(item, Convert.ChangeType(rdr.GetValue(i), targetType)); } catch { }
+                    prop.SetValue(item, Convert.ChangeType(rdr.GetValue(i), targetType));
                 }
                 list.Add(item);
             }
@@ -79,31 +79,27 @@ namespace DairyPro.API.Services
         // ── rate chart helper ─────────────────────────────────────────
         private async Task<RateChartDbRow?> GetRateChartRowAsync(int centerId, int milkTypeId)
         {
-            try
+            await using var conn = new SqlConnection(_cs);
+            await conn.OpenAsync();
+            await using var cmd = new SqlCommand("EXEC usp_RateChart_Get @CenterId, @MilkTypeId", conn);
+            cmd.CommandType = CommandType.Text;
+            cmd.Parameters.AddWithValue("@CenterId",   centerId);
+            cmd.Parameters.AddWithValue("@MilkTypeId", milkTypeId);
+            await using var rdr = await cmd.ExecuteReaderAsync();
+            if (!await rdr.ReadAsync()) return null;
+            return new RateChartDbRow
             {
-                await using var conn = new SqlConnection(_cs);
-                await conn.OpenAsync();
-                await using var cmd = new SqlCommand("EXEC usp_RateChart_Get @CenterId, @MilkTypeId", conn);
-                cmd.CommandType = CommandType.Text;
-                cmd.Parameters.AddWithValue("@CenterId",   centerId);
-                cmd.Parameters.AddWithValue("@MilkTypeId", milkTypeId);
-                await using var rdr = await cmd.ExecuteReaderAsync();
-                if (!await rdr.ReadAsync()) return null;
-                return new RateChartDbRow
-                {
-                    RateChartId    = NullInt(rdr,"RateChartId"),
-                    CenterId       = rdr.GetInt32(rdr.GetOrdinal("CenterId")),
-                    MilkTypeId     = rdr.GetInt32(rdr.GetOrdinal("MilkTypeId")),
-                    ChartType      = NullStr(rdr,"ChartType") ?? "",
-                    StartingAmount = Dec(rdr,"StartingAmount"),
-                    AdjustmentValue= Dec(rdr,"AdjustmentValue"),
-                    IsActive       = rdr.GetInt32(rdr.GetOrdinal("IsActive")),
-                    GridJson       = NullStr(rdr,"GridJson"),
-                    FATStepsJson   = NullStr(rdr,"FATStepsJson"),
-                    SNFStepsJson   = NullStr(rdr,"SNFStepsJson"),
-                };
-            }
-            catch { return null; }
+                RateChartId    = NullInt(rdr,"RateChartId"),
+                CenterId       = rdr.GetInt32(rdr.GetOrdinal("CenterId")),
+                MilkTypeId     = rdr.GetInt32(rdr.GetOrdinal("MilkTypeId")),
+                ChartType      = NullStr(rdr,"ChartType") ?? "",
+                StartingAmount = Dec(rdr,"StartingAmount"),
+                AdjustmentValue= Dec(rdr,"AdjustmentValue"),
+                IsActive       = rdr.GetInt32(rdr.GetOrdinal("IsActive")),
+                GridJson       = NullStr(rdr,"GridJson"),
+                FATStepsJson   = NullStr(rdr,"FATStepsJson"),
+                SNFStepsJson   = NullStr(rdr,"SNFStepsJson"),
+            };
         }
 
         // ── GetAll ───────────────────────────────────────────────────
@@ -378,15 +374,11 @@ namespace DairyPro.API.Services
         private static decimal CalculateRateFromGrid(string gridJson, decimal fat, decimal snf)
         {
             if (string.IsNullOrEmpty(gridJson)) return 0;
-            try
-            {
-                var data    = JsonSerializer.Deserialize<GridData>(gridJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-                if (data?.Rows == null) return 0;
-                var fatKey  = Math.Round(fat, 1).ToString("F1");
-                var snfKey  = Math.Round(snf, 1).ToString("F1");
-                return data.Rows.TryGetValue(fatKey, out var row) && row.TryGetValue(snfKey, out var r) ? r : 0;
-            }
-            catch { return 0; }
+            var data    = JsonSerializer.Deserialize<GridData>(gridJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            if (data?.Rows == null) return 0;
+            var fatKey  = Math.Round(fat, 1).ToString("F1");
+            var snfKey  = Math.Round(snf, 1).ToString("F1");
+            return data.Rows.TryGetValue(fatKey, out var row) && row.TryGetValue(snfKey, out var r) ? r : 0;
         }
         private class StepItem { public decimal FatValue { get; set; } public decimal SnfValue { get; set; } public decimal StepAmount { get; set; } }
         private class GridData { [JsonPropertyName("snfHeaders")] public List<string>? ColHeaders { get; set; } [JsonPropertyName("data")] public Dictionary<string, Dictionary<string, decimal>>? Rows { get; set; } }

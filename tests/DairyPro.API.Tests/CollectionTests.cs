@@ -47,7 +47,16 @@ public class CollectionTests
 
         // demo cell FAT 3.5 / SNF 8.5: 17.60 + (10 × 2.50 + 5 × 2.00) + (10 × 0.50 + 5 × 0.30) = 59.10
         Assert.Equal(59.10m, (await c.Get("/api/collection/rate?milkTypeId=1&fat=3.5&snf=8.5")).Data().GetDecimal());
-        Assert.Equal("EXCEL", (await c.Get("/api/RateChart/1")).Data().GetProperty("chartType").GetString());
+        var chart = (await c.Get("/api/RateChart/1")).Data();
+        Assert.Equal("EXCEL", chart.GetProperty("chartType").GetString());
+
+        // a stored grid that no longer parses is an error, not a rate of 0 written over the collections
+        var farmerId = await c.AddFarmerAsync("5");
+        await c.Post("/api/collection", Entry(farmerId));
+        await Api.SqlAsync<int>("UPDATE RateCharts SET GridJson='{\"data\":{\"3.5\":' WHERE RateChartId=@id", ("@id", chart.GetProperty("rateChartId").GetInt32()));
+        Assert.Equal("EXCEPTION", (await c.Get("/api/collection/rate?milkTypeId=1&fat=3.5&snf=8.5")).Code());
+        Assert.Equal("EXCEPTION", (await c.Post("/api/collection/update-rates", new { date = "2026-12-01" })).Code());
+        Assert.Equal(38.5m, (await c.Get("/api/collection?date=2026-12-01")).Data().GetProperty("data")[0].Dec("rate"));
     }
 
     [Fact]
