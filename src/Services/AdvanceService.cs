@@ -39,7 +39,7 @@ namespace DairyPro.API.Services
                     var prop = Array.Find(props, x => string.Equals(x.Name, col, StringComparison.OrdinalIgnoreCase));
                     if (prop == null || !prop.CanWrite) continue;
                     var type = Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType;
-                    try { prop.SetValue(item, Convert.ChangeType(rdr.GetValue(i), type)); } catch { }
+                    prop.SetValue(item, Convert.ChangeType(rdr.GetValue(i), type));
                 }
                 list.Add(item);
             }

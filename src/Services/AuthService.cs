@@ -100,12 +100,8 @@ namespace DairyPro.API.Services
                     string.Equals(x.Name, propName, StringComparison.OrdinalIgnoreCase));
                 if (prop != null && prop.CanWrite)
                 {
-                    try
-                    {
-                        var targetType = Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType;
-                        prop.SetValue(obj, Convert.ChangeType(rdr.GetValue(i), targetType));
-                    }
-                    catch { /* ignore type mismatch */ }
+                    var targetType = Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType;
+                    prop.SetValue(obj, Convert.ChangeType(rdr.GetValue(i), targetType));
                 }
             }
             return obj;

@@ -40,8 +40,7 @@ namespace DairyPro.API.Services
                         string.Equals(x.Name, col, StringComparison.OrdinalIgnoreCase));
                     if (prop == null || !prop.CanWrite) continue;
                     var t  = Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType;
-                    try { prop.SetValue(row, Convert.ChangeType(rdr.GetValue(i), t)); }
-                    catch { }
+                    prop.SetValue(row, Convert.ChangeType(rdr.GetValue(i), t));
                 }
                 list.Add(row);
             }

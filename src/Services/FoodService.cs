@@ -40,8 +40,7 @@ namespace DairyPro.API.Services
                         string.Equals(x.Name, col, StringComparison.OrdinalIgnoreCase));
                     if (prop == null || !prop.CanWrite) continue;
                     var t = Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType;
-                    try { prop.SetValue(obj, Convert.ChangeType(rdr.GetValue(i), t)); }
-                    catch { }
+                    prop.SetValue(obj, Convert.ChangeType(rdr.GetValue(i), t));
                 }
                 list.Add(obj);
             }

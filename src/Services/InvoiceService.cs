@@ -52,8 +52,7 @@ namespace DairyPro.API.Services
                     if (prop == null || !prop.CanWrite) continue;
                     var t = Nullable.GetUnderlyingType(prop.PropertyType)
                             ?? prop.PropertyType;
-                    try { prop.SetValue(obj, Convert.ChangeType(rdr.GetValue(i), t)); }
-                    catch { /* skip unmappable column */ }
+                    prop.SetValue(obj, Convert.ChangeType(rdr.GetValue(i), t));
                 }
                 list.Add(obj);
             }

@@ -35,7 +35,7 @@ namespace DairyPro.API.Services
                     if (prop != null && prop.CanWrite)
                     {
                         var t = Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType;
-                        try { prop.SetValue(item, Convert.ChangeType(rdr.GetValue(i), t)); } catch { }
+                        prop.SetValue(item, Convert.ChangeType(rdr.GetValue(i), t));
                     }
                 }
                 list.Add(item);
