@@ -325,7 +325,7 @@ public class SmsService : ISmsService
 
         if (!resp.IsSuccessStatusCode) return (false, null, content);
 
-        var doc   = JsonDocument.Parse(content);
+        using var doc = JsonDocument.Parse(content);
         var msgId = doc.RootElement.TryGetProperty("request_id", out var id) ? id.GetString() : null;
         return (true, msgId, content);
     }
@@ -336,7 +336,7 @@ public class SmsService : ISmsService
         var url     = $"https://www.fast2sms.com/dev/bulkV2?authorization={_settings.ApiKey}&sender_id={_settings.SenderId}&message={Uri.EscapeDataString(message)}&language=english&route=dlt&numbers={mobile}";
         var resp    = await client.GetAsync(url);
         var content = await resp.Content.ReadAsStringAsync();
-        var doc     = JsonDocument.Parse(content);
+        using var doc = JsonDocument.Parse(content);
 
         if (doc.RootElement.TryGetProperty("return", out var ret) && ret.GetBoolean())
         {
@@ -360,7 +360,7 @@ public class SmsService : ISmsService
 
         var resp    = await client.PostAsync("https://api.textlocal.in/send/", body);
         var content = await resp.Content.ReadAsStringAsync();
-        var doc     = JsonDocument.Parse(content);
+        using var doc = JsonDocument.Parse(content);
 
         if (doc.RootElement.TryGetProperty("status", out var status) && status.GetString() == "success")
         {
