@@ -98,6 +98,7 @@ public class MilkSaleInvoiceController : ControllerBase
                 using var rdr = await cmd.ExecuteReaderAsync();
                 if (await rdr.ReadAsync()) { ok += Convert.ToInt32(rdr.GetValue(0)); msg = rdr.GetString(2); }
             }
+            if (ok == 0 && msg != "") return Ok(new { success = false, message = msg });
             scope.Complete();
             return Ok(new { success = true, message = $"{ok} invoice(s) generated." });
         }

@@ -161,6 +161,7 @@ namespace DairyPro.API.Services
 
                 using var scope = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled);
                 int ok = 0;
+                SpResult? failed = null;
                 foreach (var dto in req.Rows)
                 {
                     var r = await ExecAsync(
@@ -179,8 +180,9 @@ namespace DairyPro.API.Services
                         new SqlParameter("@Balance", dto.Balance),
                         new SqlParameter("@Payment", dto.Payment),
                         new SqlParameter("@CreatedBy", userId));
-                    if (r.IsSuccess) ok++;
+                    if (r.IsSuccess) ok++; else failed = r;
                 }
+                if (ok == 0 && failed != null) return ApiResponse.Fail(failed.ErrorCode, failed.Message);
 
                 scope.Complete();
                 return ApiResponse.Ok($"{ok} invoice(s) generated.");

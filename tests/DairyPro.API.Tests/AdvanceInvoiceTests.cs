@@ -73,6 +73,7 @@ public class AdvanceInvoiceTests
         // the same farmer twice: the second row is refused as a duplicate and not counted
         var generate = await c.Post("/api/invoice/generate", new { fromDate = "2026-11-01", toDate = "2026-11-15", rows = new[] { row, row } });
         Assert.Equal("1 invoice(s) generated.", generate.GetProperty("message").GetString());
+        Assert.Equal("DUPLICATE", (await c.Post("/api/invoice/generate", new { fromDate = "2026-11-01", toDate = "2026-11-15", rows = new[] { row } })).Code());
         Assert.Equal(0, (await c.Get("/api/invoice/projected?fromDate=2026-11-01&toDate=2026-11-15")).Data().GetProperty("totalCount").GetInt32());
         Assert.Equal(1, await Api.SqlAsync<int>("SELECT COUNT(*) FROM FarmerInvoices WHERE FarmerId=@f AND Payment=650", ("@f", farmerId)));
     }

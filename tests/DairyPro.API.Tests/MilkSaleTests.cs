@@ -82,12 +82,15 @@ public class MilkSaleTests
         Assert.Equal((14m, 700m, 100m, 0m, 600m), (row.Dec("Liter"), row.Dec("Amount"), row.Dec("CashReceived"), row.Dec("PrevAmount"), row.Dec("TotalAmount")));
         Assert.Equal(0, (await c.Get("/api/milk-sale-invoice/projected?fromDate=2026-11-01&toDate=2026-11-15&search=Kiran")).Data().GetProperty("total").GetInt32());
 
-        var generate = await c.Post("/api/milk-sale-invoice/generate", new
+        var invoice = new
         {
             fromDate = "2026-11-01", toDate = "2026-11-15",
             rows = new[] { new { customerId = customer.Id, liter = 14m, amount = 700m, cashReceived = 100m, prevAmount = 0m, totalAmount = 600m } }
-        });
-        Assert.Equal("1 invoice(s) generated.", generate.GetProperty("message").GetString());
+        };
+        Assert.Equal("1 invoice(s) generated.", (await c.Post("/api/milk-sale-invoice/generate", invoice)).GetProperty("message").GetString());
+        var again = await c.Post("/api/milk-sale-invoice/generate", invoice);   // the same period a second time
+        Assert.False(again.Ok());
+        Assert.Equal("An invoice already covers this period.", again.GetProperty("message").GetString());
 
         var pending = (await c.Get("/api/milk-sale-invoice/pending?fromDate=2026-11-01&toDate=2026-11-30")).Data();
         Assert.Equal(600m, pending.GetProperty("rows")[0].Dec("TotalAmount"));
